@@ -23,7 +23,7 @@ namespace SendFileForReview
             {
                 // The file is reopened in append mode and closed on each call, so no handle is
                 // held between writes; a failure only goes to the console.
-                m_stream = new StreamWriter(@"C:\logs\Errors.log", true);
+                m_stream = new StreamWriter(Path.Combine(Environment.GetEnvironmentVariable("LOG_DIR") ?? @"C:\logs", "Errors.log"), true);
                 String timestamp = DateTime.Now.ToString();
                 String msg = timestamp + " := ";
                 msg += p_str;
@@ -45,7 +45,7 @@ namespace SendFileForReview
         {
             try
             {
-                m_stream = new StreamWriter(@"C:\logs\echoCommands.log", true);
+                m_stream = new StreamWriter(Path.Combine(Environment.GetEnvironmentVariable("LOG_DIR") ?? @"C:\logs", "echoCommands.log"), true);
                 String msg = p_str;
                 m_stream.WriteLine(msg);
                 m_stream.Flush();
@@ -95,12 +95,12 @@ namespace SendFileForReview
 
                 //Copy file to the email attachment directory
                 String sSSCM_FILE = Environment.GetEnvironmentVariable("SSCM_FILE");
-                String attachmentPath = @"C:\emailtrigger";
+                String attachmentPath = Environment.GetEnvironmentVariable("ATTACHMENT_DIR") ?? @"C:\emailtrigger";
                 String sSSCM_LOCALFILE = Environment.GetEnvironmentVariable("SSCM_LOCALFILE");
                 FileInfo FIfileToSend = new FileInfo(sSSCM_LOCALFILE);
                 // The copy is named after SSCM_FILE so the attachment carries the repository file
                 // name, not the local working-copy name; an existing copy is overwritten.
-                FIfileToSend.CopyTo(attachmentPath + @"\" + sSSCM_FILE, true);
+                FIfileToSend.CopyTo(Path.Combine(attachmentPath, sSSCM_FILE), true);
 
                 String sSSCM_USER = Environment.GetEnvironmentVariable("SSCM_USER");
                 String sSSCM_Reposit = Environment.GetEnvironmentVariable("SSCM_REPOSITORY");
@@ -144,10 +144,12 @@ namespace SendFileForReview
                 
 
       
-                Attachment attachment = new Attachment(attachmentPath + @"\" + sSSCM_FILE);
+                Attachment attachment = new Attachment(Path.Combine(attachmentPath, sSSCM_FILE));
                 message.Attachments.Add(attachment);
 
-                SmtpClient client = new SmtpClient("SMTP Host", 25);
+                String sSMTP_HOST = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "SMTP Host";
+                String sSMTP_PORT = Environment.GetEnvironmentVariable("SMTP_PORT") ?? "25";
+                SmtpClient client = new SmtpClient(sSMTP_HOST, Convert.ToInt32(sSMTP_PORT));
                 client.Credentials = new NetworkCredential("<username>", "<password>");
                 
                 try
@@ -220,17 +222,15 @@ namespace SendFileForReview
                 proc.EnableRaisingEvents = false; 
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                proc.StartInfo.FileName = "C:\\Program Files\\Seapine\\Surround SCM\\sscm.exe";
+                proc.StartInfo.FileName = Environment.GetEnvironmentVariable("SSCM_EXE") ?? "C:\\Program Files\\Seapine\\Surround SCM\\sscm.exe";
                 proc.StartInfo.Arguments = s_command;
 
                 proc.StartInfo.RedirectStandardOutput = true;
                 proc.StartInfo.RedirectStandardInput = true;
                 proc.Start();
-                // Output is read only after exit, so a child that fills the redirected stdout pipe
-                // could block before exiting.
+                output = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
                 int i_returnCodeValue = proc.ExitCode;
-                output = proc.StandardOutput.ReadToEnd();
                 // Exit codes other than 0 and 1 are not logged here; the caller still receives and
                 // logs the output.
                 if (i_returnCodeValue == 0)
