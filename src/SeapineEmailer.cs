@@ -80,9 +80,12 @@ namespace SendFileForReview
                 //Set up variables
                 //Get email Search Index
                 int Search_Start_index = sSSCM_COMMENT.IndexOf("<e-mail:");
-                // IndexOf returns -1 when no '>' follows the tag, which makes the length negative
-                // and Substring throw.
+                // When no '>' follows the tag, the address list runs to the end of the comment.
                 int Search_end_index = sSSCM_COMMENT.IndexOf(">", Search_Start_index);
+                if (Search_end_index == -1)
+                {
+                    Search_end_index = sSSCM_COMMENT.Length;
+                }
                 //Adjust String for substring
                 Search_Start_index++;
                 // The start index was moved only one past '<', so the extracted text is
@@ -110,20 +113,20 @@ namespace SendFileForReview
                 MailMessage message = new MailMessage();
 
                 int endIndex = emailAddresses.IndexOf(":");
-                String sEmailAddress = emailAddresses.Substring(endIndex + 1);
+                // Semicolons at either end of the list are dropped, so no empty address is added.
+                String sEmailAddress = emailAddresses.Substring(endIndex + 1).Trim(';');
                 Logger.write(sEmailAddress);
 
                 if (sEmailAddress.Contains(";"))
                 {
                     endIndex = sEmailAddress.IndexOf(";");
-                    // Each pass peels off the text before the first ';' as one recipient. A
-                    // leading ';' gives index 0 and ends the loop early, and a trailing ';' leaves
-                    // an empty last address for the Add below.
+                    // Each pass peels off the text before the first ';' as one recipient; a doubled
+                    // ';' is skipped.
                     while (endIndex > 0)
                     {
                         String messageaddress = sEmailAddress.Substring(0, endIndex);
                         message.To.Add(messageaddress);
-                        sEmailAddress = sEmailAddress.Substring(endIndex +1);
+                        sEmailAddress = sEmailAddress.Substring(endIndex +1).TrimStart(';');
 
                         endIndex = sEmailAddress.IndexOf(";");
                         Logger.write(sEmailAddress);
@@ -150,7 +153,7 @@ namespace SendFileForReview
                 String sSMTP_HOST = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "SMTP Host";
                 String sSMTP_PORT = Environment.GetEnvironmentVariable("SMTP_PORT") ?? "25";
                 SmtpClient client = new SmtpClient(sSMTP_HOST, Convert.ToInt32(sSMTP_PORT));
-                client.Credentials = new NetworkCredential("<username>", "<password>");
+                client.Credentials = new NetworkCredential("<username>", Environment.GetEnvironmentVariable("SMTP_PASSWORD") ?? "<password>");
                 
                 try
                 {
@@ -169,7 +172,7 @@ namespace SendFileForReview
 
                 //Change the Integration fields
                 String sUser = "Administrator";
-                String sPassword = "password";
+                String sPassword = Environment.GetEnvironmentVariable("SSCM_PASSWORD") ?? "password";
                 String sIP = "127.0.0.1";
                 String sPort = "4900";
 

@@ -40,11 +40,13 @@ namespace SeapineEmailer.Tests
 
         String Log(String name) => File.ReadAllText(Path.Combine(dir, name));
 
-        [Fact]
-        public void ReviewRequestMailsEveryReviewerWithTheFileAttached()
+        [Theory]
+        [InlineData("please review <e-mail:ann@example.com;bob@example.com>")]
+        [InlineData("please review <e-mail:;ann@example.com;;bob@example.com;>")]
+        public void ReviewRequestMailsEveryReviewerWithTheFileAttached(String comment)
         {
             using SimpleSmtpServer server = Configuration.Configure().WithRandomPort().Build();
-            Run("please review <e-mail:ann@example.com;bob@example.com>", server.Configuration.Port);
+            Run(comment, server.Configuration.Port);
 
             SmtpMessage mail = Assert.Single(server.ReceivedEmail);
             Assert.Equal(new[] { "ann@example.com", "bob@example.com" }, mail.ToAddresses.Select(a => a.Address));
