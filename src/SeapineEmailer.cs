@@ -46,8 +46,7 @@ namespace SendFileForReview
             try
             {
                 m_stream = new StreamWriter(Path.Combine(Environment.GetEnvironmentVariable("LOG_DIR") ?? @"C:\logs", "echoCommands.log"), true);
-                String msg = p_str;
-                m_stream.WriteLine(msg);
+                m_stream.WriteLine(p_str);
                 m_stream.Flush();
                 m_stream.Close();
 
